@@ -130,7 +130,7 @@ namespace CalroVex.MercuryCommonCalibrationService
 
         private void AssertCanExecuteChanges()
         {
-            Dispatcher.CurrentDispatcher.BeginInvoke(new Action(() =>
+            Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
                 var cmd = RunAll as StrongDelegateCommand<object>;
                 cmd?.RaiseCanExecuteChanged();

@@ -1,0 +1,9 @@
+using System.Windows.Input;
+
+namespace CalroVex.MercuryCommonExecutionService
+{
+    public interface IExecutionService
+    {
+        ICommand Start { get; }
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+using CalroVex.MercuryCommonTestService;
+
+namespace CalroVex.MercuryCommonSchedulingService
+{
+    public interface ISchedulingService
+    {
+        void PopUpAddNewSchedule(List<ITest> tests);
+    }
+}

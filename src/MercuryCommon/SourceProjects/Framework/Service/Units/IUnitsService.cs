@@ -1,0 +1,6 @@
+namespace CalroVex.MercuryCommonUnitsService
+{
+    public interface IUnitsService
+    {
+    }
+}
