@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using CalroVex.InstrumentSupport;
 using CalroVex.MercuryCommonCalibrationService;
@@ -28,7 +29,7 @@ namespace CalroVex.CalibrationExample
             service.AddCalibrationSet(userSet);
 
             service.DefaultCalibrationSet = null;
-            service.UserCalibrationSets.Clear();
+            service.UserCalibrationSets = new List<ICalSet>();
             Console.WriteLine("Read back: default " + service.LoadCalibrationSetFile(CalSetType.DefaultSet) +
                               ", user " + service.LoadCalibrationSetFile(CalSetType.UserSet));
             foreach (var set in service.AvailableCalSets)
