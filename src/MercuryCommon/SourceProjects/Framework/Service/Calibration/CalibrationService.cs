@@ -189,11 +189,10 @@ namespace CalroVex.MercuryCommonCalibrationService
             test.FromInstrument(procedure);
             test.Status = MercuryTestStatus.Waiting;
             ((IVeryFastSerializable) test).FastRead(reader, null, null);
-            var signals =
+            test.Procedure.Signals =
                 Instrument.GetProcedureOfType(test.TestType).SignalSection.Select(
                     signal => new KeyValuePair<int, string>(signal,
-                        Instrument.SignalIdToName(signal))).ToList();
-            test.Procedure.Signals = signals.ToArray();
+                        Instrument.SignalIdToName(signal))).ToArray();
             return test;
         }
 
